@@ -8,7 +8,7 @@ namespace SeldeVex.QuickJump
 	using EnvDTE;
 	using Extensibility; 
 	using Microsoft.Win32; 
-	using Microsoft.Office.Core;
+	using Microsoft.VisualStudio.CommandBars;
 	using System.Text; 
 	using System.Runtime.InteropServices;
 
@@ -31,7 +31,7 @@ namespace SeldeVex.QuickJump
 			{					
 				object []contextGUIDS = new object[] {};
 				Commands commands = applicationObject.Commands;
-				_CommandBars commandBars = applicationObject.CommandBars;
+				_CommandBars commandBars = (_CommandBars)applicationObject.CommandBars;
 				try
 				{
 					Command command =
@@ -43,7 +43,7 @@ namespace SeldeVex.QuickJump
 						true, 
 						2562, 
 						ref contextGUIDS, 
-						(int)(vsCommandStatus.vsCommandStatusSupported+vsCommandStatus.vsCommandStatusEnabled));
+						(int)(vsCommandStatus.vsCommandStatusSupported|vsCommandStatus.vsCommandStatusEnabled));
 					
 					command.Bindings = "Text Editor::Alt+G";
 				}
@@ -57,7 +57,7 @@ namespace SeldeVex.QuickJump
             {
                 object[] contextGUIDS = new object[] { };
                 Commands commands = applicationObject.Commands;
-                _CommandBars commandBars = applicationObject.CommandBars;
+                _CommandBars commandBars = (_CommandBars)applicationObject.CommandBars;
                 try
                 {
                     // Add our commands to the Tools menu

@@ -106,12 +106,15 @@ namespace SeldeVex.QuickJump {
 			}
 			if ( ListViewColumns.Type == (visibleColumns & ListViewColumns.Type)) {
 				if (!this.listViewCodeElements.Columns.Contains (this.columnHeaderType)) {
-					this.listViewCodeElements.Columns.Add (this.columnHeaderType);
+					this.listViewCodeElements.Columns.Insert (1, this.columnHeaderType);
 				}
 			}
 			else {
 				if (this.listViewCodeElements.Columns.Contains  (this.columnHeaderType)) {
 					this.listViewCodeElements.Columns.Remove (this.columnHeaderType);
+				}
+				foreach (Item item in this.items) {
+					item.SubItems.RemoveAt (1);
 				}
 			}
 		}
@@ -386,7 +389,7 @@ namespace SeldeVex.QuickJump {
 		
 		private Item[] filter (string filter, Item[] source) {
 			// no filter
-			if (string.Empty.Equals (filter)) {
+			if (string.Empty.Equals (filter) && this.comboBoxObjects.SelectedIndex == 0) {
 				return source;
 			}
 			else {
@@ -782,7 +785,7 @@ namespace SeldeVex.QuickJump {
 					break;
 				case EnvDTE.vsCMElement.vsCMElementStruct :
 					// struct
-					if((VisibleElements.Struct == (this.visibleElements & VisibleElements.Struct)) && (((int)this.visibleAccess & (int)((EnvDTE.CodeStruct)(baseElement)).Access) > 0)) {
+					if((VisibleElements.Structure == (this.visibleElements & VisibleElements.Structure)) && (((int)this.visibleAccess & (int)((EnvDTE.CodeStruct)(baseElement)).Access) > 0)) {
 						result.Add (baseElement);
 						EnvDTE.CodeStruct struc = (EnvDTE.CodeStruct)baseElement;
 						foreach (CodeElement element in struc.Members) {
@@ -792,7 +795,7 @@ namespace SeldeVex.QuickJump {
 					break;
 				case EnvDTE.vsCMElement.vsCMElementEnum :
 					// enum
-					if((VisibleElements.Enum == (this.visibleElements & VisibleElements.Enum)) && (((int)this.visibleAccess & (int)((EnvDTE.CodeEnum)(baseElement)).Access) > 0)) {
+					if((VisibleElements.Enumeration == (this.visibleElements & VisibleElements.Enumeration)) && (((int)this.visibleAccess & (int)((EnvDTE.CodeEnum)(baseElement)).Access) > 0)) {
 						result.Add (baseElement);
 					}
 					break;
