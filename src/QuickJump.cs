@@ -27,7 +27,7 @@ namespace SeldeVex.QuickJump
 			applicationObject = (_DTE)application;
 			addInInstance = (AddIn)addInInst;
 
-			if (connectMode == ext_ConnectMode.ext_cm_AfterStartup)
+			if (connectMode == ext_ConnectMode.ext_cm_AfterStartup || connectMode == ext_ConnectMode.ext_cm_UISetup)
 			{					
 				object []contextGUIDS = new object[] {};
 				Commands commands = applicationObject.Commands;

@@ -46,15 +46,15 @@ namespace DevEnv
 			Registry.LocalMachine.DeleteSubKeyTree(AddInKey, false);
 		}
 
-		// Loads the add-in by its ProgID: first as after startup (the command), then the UI setup (the menu).
+		// Loads the add-in by its ProgID as Visual Studio does after its setup: first the UI setup, then after startup.
 		public static IDTCommandTarget Connect(Dte dte)
 		{
 			IDTExtensibility2 addIn = (IDTExtensibility2)Activator.CreateInstance(FindClass(AddInProgId));
 			Array custom = new object[0];
 			object application = Adapter.Wrap(dte, typeof(DTE));
 			object addInInstance = Adapter.Wrap(new AddIn(AddInProgId), typeof(EnvDTE.AddIn));
-			addIn.OnConnection(application, ext_ConnectMode.ext_cm_AfterStartup, addInInstance, ref custom);
 			addIn.OnConnection(application, ext_ConnectMode.ext_cm_UISetup, addInInstance, ref custom);
+			addIn.OnConnection(application, ext_ConnectMode.ext_cm_AfterStartup, addInInstance, ref custom);
 			return (IDTCommandTarget)addIn;
 		}
 
