@@ -67,8 +67,6 @@ namespace SeldeVex.QuickJump {
 		#region UI : init
 
 		private void readProperties () {
-			// environment properties
-			Properties genProperties = applicationObject.get_Properties ("Environment", "General");
 			// extension properties
 			Properties properties = applicationObject.get_Properties ("PELREREX", "QuickJump");
 			//
@@ -397,9 +395,7 @@ namespace SeldeVex.QuickJump {
 				System.Collections.ArrayList list = new System.Collections.ArrayList ();
 				foreach (Item item in source) {
 					if ((this.comboBoxObjects.SelectedIndex == 0 || item.BaseElementName.Equals (this.comboBoxObjects.SelectedItem))) {
-						string txt = item.Text;
-						string pattern = filter;
-						if (System.Text.RegularExpressions.Regex.IsMatch (txt, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase)) {
+						if (System.Text.RegularExpressions.Regex.IsMatch (item.Text, filter, System.Text.RegularExpressions.RegexOptions.IgnoreCase)) {
 							list.Add (item);
 						}
 					}

@@ -31,7 +31,6 @@ namespace SeldeVex.QuickJump
 			{					
 				object []contextGUIDS = new object[] {};
 				Commands commands = applicationObject.Commands;
-				_CommandBars commandBars = (_CommandBars)applicationObject.CommandBars;
 				try
 				{
 					Command command =
@@ -55,13 +54,12 @@ namespace SeldeVex.QuickJump
 
             if (connectMode == ext_ConnectMode.ext_cm_UISetup)
             {
-                object[] contextGUIDS = new object[] { };
                 Commands commands = applicationObject.Commands;
                 _CommandBars commandBars = (_CommandBars)applicationObject.CommandBars;
                 try
                 {
                     // Add our commands to the Tools menu
-                    CommandBar menuTool = (CommandBar)(commandBars["Tools"]);
+                    CommandBar menuTool = commandBars["Tools"];
 
                     Command commandTool = null;
                     try
@@ -166,7 +164,7 @@ namespace SeldeVex.QuickJump
                 CodeElement selected = form.SelectedCodeElement;
                 if (selected != null)
                 {
-					TextSelection selection = ((_DTE)applicationObject.DTE).ActiveDocument.Selection as TextSelection;
+					TextSelection selection = applicationObject.DTE.ActiveDocument.Selection as TextSelection;
 					if (selection != null)
 						selection.MoveToPoint(selected.StartPoint, false);
 				}
